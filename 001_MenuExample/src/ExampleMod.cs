@@ -21,10 +21,10 @@ public sealed class ExampleMod : MelonMod
         var strengthItem = MenuItem.Slider(
             id: "strength",
             title: "Strength",
-            getter: () => strength,
-            setter: value => strength = value,
-            minimum: 0f,
-            maximum: 2f);
+            get: () => strength,
+            set: value => strength = value,
+            min: 0f,
+            max: 2f);
         // Evaluated as a delegate, so the slider follows the toggle's current state rather than
         // its value at startup.
         strengthItem.Enabled = () => enabled;
