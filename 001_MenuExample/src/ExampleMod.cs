@@ -2,6 +2,8 @@ using System;
 using BeetleballMenus;
 using MelonLoader;
 
+[assembly: MelonInfo(typeof(MenuExample.ExampleMod), "MenuExample", "1.0.0", "MenuExample contributors")]
+
 namespace MenuExample;
 
 public sealed class ExampleMod : MelonMod

@@ -5,6 +5,8 @@ using MelonLoader;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
+[assembly: MelonInfo(typeof(BeetleballMenus.MenuMod), "BeetleballMenus", "1.0.0", "BeetleballMenus contributors")]
+
 namespace BeetleballMenus;
 
 /// <summary>
