@@ -48,15 +48,15 @@ public sealed class Host
     public static int Main(string[] args)
     {
         var host = args.Length == 2 ? new Host(int.Parse(args[0]), int.Parse(args[1])) : new Host(1920, 1080);
-        host.LoadMods(AppContext.BaseDirectory);
+        host.LoadMods(Directory.GetFiles(AppContext.BaseDirectory, "*.dll"));
         host.Run(Console.In, Console.Out);
         return 0;
     }
 
-    /// <summary>Starts each mod that an assembly in the folder names in its MelonInfo.</summary>
-    public void LoadMods(string folder)
+    /// <summary>Starts each mod that one of the assemblies names in its MelonInfo.</summary>
+    public void LoadMods(IEnumerable<string> paths)
     {
-        foreach (string path in Directory.GetFiles(folder, "*.dll").Order())
+        foreach (string path in paths.Order())
         {
             MelonInfoAttribute? info;
             try { info = Assembly.LoadFrom(path).GetCustomAttribute<MelonInfoAttribute>(); }
