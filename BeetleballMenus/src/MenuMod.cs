@@ -294,15 +294,15 @@ public sealed class MenuMod : MelonMod
                 // NaN or infinity would corrupt the knob position, so the row shows an error
                 // instead.
                 if (!float.IsFinite(value)) throw new InvalidOperationException("Setting returned a non-finite value.");
-                var knobRect = new Rect(control.x, control.y + 8f, control.width - 80f, 16f);
-                float nv = Math.Clamp(value, item.Min, item.Max);
-                GUI.Box(knobRect, "", theme.Field);
+                var track = new Rect(control.x, control.y + 8f, control.width - 80f, 16f);
+                float newValue = Math.Clamp(value, item.Min, item.Max);
+                GUI.Box(track, "", theme.Field);
                 // Min == Max makes this 0/0 = NaN.
-                float t = (nv - item.Min) / (item.Max - item.Min);
-                var knob = new Rect(knobRect.x + t * (knobRect.width - 12f), knobRect.y - 4f, 12f, 24f);
+                float t = (newValue - item.Min) / (item.Max - item.Min);
+                var knob = new Rect(track.x + t * (track.width - 12f), track.y - 4f, 12f, 24f);
                 GUI.Box(knob, "", theme.Accent);
                 Event e = Event.current;
-                if (GUI.enabled && e.type == EventType.MouseDown && knobRect.Contains(LogicalMouse()))
+                if (GUI.enabled && e.type == EventType.MouseDown && track.Contains(LogicalMouse()))
                 {
                     draggingSlider = id;
                     editor.Blur();
@@ -311,13 +311,13 @@ public sealed class MenuMod : MelonMod
                 {
                     // Maps the mouse x across the track to a value. At 25% of a 0–10 track the
                     // value is 2.5.
-                    nv = item.Min + Math.Clamp((LogicalMouse().x - knobRect.x) / knobRect.width, 0f, 1f) * (item.Max - item.Min);
+                    newValue = item.Min + Math.Clamp((LogicalMouse().x - track.x) / track.width, 0f, 1f) * (item.Max - item.Min);
                     e.Use();
                 }
                 GUI.Label(new Rect(control.xMax - 72f, control.y, 72f, 30f), value.ToString("0.##"), theme.Label);
                 // Compared with the clamped value, so an out-of-range stored value isn't written
                 // back unless the user moves the slider.
-                if (nv != Math.Clamp(value, item.Min, item.Max)) { editor.Blur(); item.WriteNumber!(nv); errors.Remove(id); }
+                if (newValue != Math.Clamp(value, item.Min, item.Max)) { editor.Blur(); item.WriteNumber!(newValue); errors.Remove(id); }
                 break;
             case MenuItemKind.Choice:
                 // Out-of-range choice indexes are clamped before use. The buttons wrap around:
